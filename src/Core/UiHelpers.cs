@@ -24,9 +24,8 @@ namespace TalleZa.Installer.Core
 
         public static string Speed(double bytesPerSecond)
         {
-            if (bytesPerSecond <= 0) return "";
-            // Fractions are truncated. A speed under 1 B/s therefore becomes Size(0), which is
-            // empty.
+            // Fractions are truncated, so a speed under 1 B/s has no size to show and is empty.
+            if (bytesPerSecond < 1) return "";
             return Size((long)bytesPerSecond) + "/с";
         }
 

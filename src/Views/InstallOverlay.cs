@@ -30,7 +30,7 @@ namespace TalleZa.Installer.Views
         private readonly StackPanel _panel = new StackPanel();
         private CancellationTokenSource _cts;
 
-        public InstallOverlay(MainWindow host, Product product, string knownDir)
+        public InstallOverlay(MainWindow host, Product product, string knownDir = null)
         {
             _host = host;
             _product = product;

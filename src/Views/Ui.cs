@@ -35,7 +35,7 @@ namespace TalleZa.Installer.Views
             return tb;
         }
 
-        public static Button Button(string text, string style, RoutedEventHandler click)
+        public static Button Button(string text, string style, RoutedEventHandler click = null)
         {
             var b = new Button { Content = text, Style = Res<Style>(style) };
             if (click != null) b.Click += click;
