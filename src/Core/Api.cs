@@ -208,8 +208,55 @@ namespace TalleZa.Installer.Core
 
         public bool IsDenied(ApiException ex) { throw new NotImplementedException(); }
 
-        public Task<string> MembershipKey(string product, string group, CancellationToken ct) { throw new NotImplementedException(); }
+        /// <summary>The game helper's key for a subscription product: one JSON line with the key and the binding.</summary>
+        public Task<string> MembershipKey(string product, string group, CancellationToken ct) { return Membership(product, null, group, null, ct); }
 
-        public Task<string> MembershipKeyPage(string product, string version, string group, int page, CancellationToken ct) { throw new NotImplementedException(); }
+        /// <summary>As MembershipKey, for one page of a game version; the reply adds the url the server bound to it.</summary>
+        public Task<string> MembershipKeyPage(string product, string version, string group, int page, CancellationToken ct) { return Membership(product, version, group, page, ct); }
+
+        /// <summary>Length of the key inside the server's envelope (AES-256).</summary>
+        private const int MembershipKeyLength = 32;
+
+        private async Task<string> Membership(string product, string version, string group, int? page, CancellationToken ct)
+        {
+            var email = Session?.Email;
+            // Without a session Open refuses with 401 no_session.
+            using (var recipient = MembershipRecipient.Open(email))
+            {
+                var license = GameLicense.Id(product);
+                var cache = new MembershipBindingCache(email, license, product, version, recipient.KeyId);
+                Func<Task<string>> bind = async () => (await Post("/api/v1/membership/bind", new
+                {
+                    product, version, license, key = recipient.PublicSpki, keyId = recipient.KeyId,
+                    device = Device.Id, machine = GameLicense.MachineHash()
+                }, ct))["binding"].Str();
+                var request = new Dictionary<string, object> { ["product"] = product, ["group"] = group };
+                if (page != null)
+                {
+                    request["version"] = version;
+                    request["page"] = page.Value;
+                }
+                J answer;
+                try
+                {
+                    request["binding"] = await cache.Resolve(bind, false, ct);
+                    answer = await Post("/api/v1/membership/key", request, ct);
+                }
+                catch (ApiException ex) when (ex.Code == "binding_unknown")
+                {
+                    // The server forgot this device's binding: bind again, once.
+                    request["binding"] = await cache.Resolve(bind, true, ct);
+                    answer = await Post("/api/v1/membership/key", request, ct);
+                }
+                var key = recipient.OpenEnvelope(answer["envelope"].Str(""), MembershipKeyLength);
+                try
+                {
+                    var reply = new Dictionary<string, object> { ["key"] = Convert.ToBase64String(key), ["binding"] = request["binding"] };
+                    if (page != null) reply["url"] = answer["url"].Str();
+                    return J.Write(reply);
+                }
+                finally { Array.Clear(key, 0, key.Length); }
+            }
+        }
     }
 }

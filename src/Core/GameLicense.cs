@@ -14,5 +14,7 @@ namespace TalleZa.Installer.Core
         public static void Delete(string slug) { throw new NotImplementedException(); }
 
         public static string MachineHash() { throw new NotImplementedException(); }
+
+        internal static string Id(string slug) { throw new NotImplementedException(); }
     }
 }
