@@ -18,7 +18,7 @@ namespace TalleZa.Installer.Core {
     /// </summary>
     private static string FilePath {
       get {
-        if (Api.BaseUrl == "https://site.example") {
+        if (Api.BaseUrl == "https://talleza.com") {
           return Path.Combine(AppPaths.Ensure(), "session.dat");
         }
         using (var sha = SHA256.Create()) {

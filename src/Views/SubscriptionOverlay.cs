@@ -52,7 +52,7 @@ namespace TalleZa.Installer.Views
                 row.Children.Add(Ui.Text(steps[i], "Body", 14.5, "Ink"));
                 stack.Children.Add(row);
             }
-            var op = Ui.Button("Открыть Boosty", "LinkButton", (s, e) => MainWindow.OpenUrl("https://boosty.to/example-author"));
+            var op = Ui.Button("Открыть Boosty", "LinkButton", (s, e) => MainWindow.OpenUrl(Product.BoostyBlogUrl));
             op.HorizontalAlignment = HorizontalAlignment.Left;
             op.Margin = new Thickness(24, 8, 0, 0);
             stack.Children.Add(op);

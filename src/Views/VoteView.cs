@@ -137,7 +137,7 @@ namespace TalleZa.Installer.Views
             {
                 _host.Links.TryGetValue("boosty", out var url);
                 // An empty or missing link falls back to a fixed address.
-                MainWindow.OpenUrl(url != "" && url != null ? url : "https://boosty.to/example_studio");
+                MainWindow.OpenUrl(url != "" && url != null ? url : Product.BoostyBlogUrl);
             });
             link.Foreground = Ui.Brush("Gold");
             link.FontSize = 14;
