@@ -202,11 +202,43 @@ namespace TalleZa.Installer.Core
             return (await Post("/api/v1/telegram/link", new { }, ct))["url"].Str();
         }
 
-        public Task IssueLicense(string slug, CancellationToken ct = default, bool renew = false) { throw new NotImplementedException(); }
+        /// <summary>
+        /// A licence for this PC, written through GameLicense; renew asks for a fresh one. A refusal
+        /// (403 license_denied) is recorded as Denied and thrown on.
+        /// </summary>
+        public async Task IssueLicense(string slug, CancellationToken ct = default, bool renew = false)
+        {
+            J j;
+            try { j = await Post("/api/v1/license", new { product = slug, machine = GameLicense.MachineHash(), device = Device.Id, renew }, ct); }
+            catch (ApiException ex) when (ex.Status == 403 && ex.Code == "license_denied")
+            {
+                GameLicense.Record(slug, LicenseState.Denied);
+                throw;
+            }
+            var expires = GameLicense.Expiry(j["expires"].Str(""));
+            if (j["id"].Str("") == "" || j["license"].Str("") == "" || expires == null)
+                throw new ApiException(0, "bad_response", "Сервер не выдал доступ для этого компьютера. Попробуй ещё раз чуть позже.");
+            GameLicense.Save(slug, j["id"].Str(), j["license"].Str(), expires.Value);
+        }
 
-        public Task CheckLicense(string slug) { throw new NotImplementedException(); }
+        /// <summary>The server's word on this PC's licence, recorded through GameLicense.</summary>
+        public async Task CheckLicense(string slug)
+        {
+            var j = await Post("/api/v1/license/check", new { product = slug, machine = GameLicense.MachineHash() });
+            switch (j["state"].Str(""))
+            {
+                case "active": GameLicense.Record(slug, LicenseState.Active); break;
+                case "expired": GameLicense.Record(slug, LicenseState.Expired); break;
+                case "denied": GameLicense.Record(slug, LicenseState.Denied); break;
+                default: throw new ApiException(0, "bad_response", "Сервер не ответил, действует ли доступ. Попробуй ещё раз чуть позже.");
+            }
+        }
 
-        public bool IsDenied(ApiException ex) { throw new NotImplementedException(); }
+        /// <summary>The licence server refused this PC or the account (machine_limit and machine_unbound are not refusals).</summary>
+        public bool IsDenied(ApiException ex) { return ex.Status == 403 && (ex.Code == "license_denied" || ex.Code == "not_owned"); }
+
+        /// <summary>Frees this account's activations on other computers, so that this PC can take them.</summary>
+        public Task MachineReset() { return Post("/api/v1/license/reset", new { machine = GameLicense.MachineHash() }); }
 
         public Task<string> MembershipKey(string product, string group, CancellationToken ct) { throw new NotImplementedException(); }
 
