@@ -63,6 +63,7 @@ namespace TalleZa.Installer.Tests
         {
             Api.BaseUrl = server.Url;
             AppPaths.DataDir = _data;
+            GameLicense.Dir = Path.Combine(_data, "licenses");
         }
 
         public void Dispose() { if (Directory.Exists(_data)) Directory.Delete(_data, true); }
@@ -139,6 +140,22 @@ namespace TalleZa.Installer.Tests
             var undone = (await api.PollVote("gta-5", false, default)).Single(g => g.Id == "gta-5");
             Assert.False(undone.Voted);
             Assert.Equal(before.Votes, undone.Votes);
+        }
+
+        [Fact]
+        public async Task TheLicenceServerRefusesAndTheStateFollows()
+        {
+            var api = await SignedIn("player@example.com");
+            var refused = await Assert.ThrowsAsync<ApiException>(() => api.IssueLicense("desert-stalker-subscription"));
+            Assert.True(api.IsDenied(refused));
+            Assert.Equal(LicenseState.Denied, GameLicense.State("desert-stalker-subscription"));
+            Assert.True(GameLicense.NeedsRefresh("desert-stalker-subscription"));
+
+            Assert.Equal(LicenseState.None, GameLicense.State("the-freak-circus-subscription"));
+            await api.CheckLicense("the-freak-circus-subscription");
+            Assert.Equal(LicenseState.Denied, GameLicense.State("the-freak-circus-subscription"));
+
+            Assert.Equal("license_denied", (await Assert.ThrowsAsync<ApiException>(() => api.MachineReset())).Code);
         }
 
         private static readonly string Sha = new string('a', 64);
