@@ -2,9 +2,11 @@
 // where --urls says, http://127.0.0.1:5080 by default, and the installer is pointed at it with
 // --api. It does the real work for what it serves: sign-in codes made and checked per e-mail
 // (given back as devCode), bearer tokens and sessions in memory, the catalog from catalog.json and
-// the vote from poll.json with votes counted per account. Everything else says no: billing answers
+// the vote from poll.json with votes counted per account, and the art the catalog names from assets/
+// (blank placeholders: one flat colour per image). Everything else says no: billing answers
 // unpaid (every product "locked", /access 403 not_owned), the licence server always refuses,
 // membership answers not_subscribed and Telegram is not linked.
+using Microsoft.Extensions.FileProviders;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
@@ -54,6 +56,13 @@ object Games(string? email)
             }).ToList()
         };
 }
+
+// The catalog's art; a path that is not there falls through to 404. It needs no session.
+app.UseStaticFiles(new StaticFileOptions
+{
+    FileProvider = new PhysicalFileProvider(Path.Combine(AppContext.BaseDirectory, "assets")),
+    RequestPath = "/assets"
+});
 
 // A token this server did not give, or has ended, is a session gone; signing in needs none.
 app.Use(async (ctx, next) =>
