@@ -342,7 +342,7 @@ namespace TalleZa.Installer
                 say("save_intact=" + (File.ReadAllText(Path.Combine(gameDir, "save.dat")) == "сохранение игрока"));
                 say("meta_left=" + Directory.Exists(Path.Combine(gameDir, ".talleza")));
                 say("left_in_game=" + string.Join(",", Directory.GetFileSystemEntries(gameDir, "*",
-                    System.IO.SearchOption.AllDirectories).Select(x => x.Substring(gameDir.Length + 1))));
+                    System.IO.SearchOption.AllDirectories).Select(x => x.Substring(gameDir.TrimEnd('\\', '/').Length + 1))));
 
                 int blocked = 0;
                 foreach (var evil in new[] { @"..\evil.txt", @"C:\evil.txt", "game/../../evil.txt", ".talleza/x", "CON", "a/b:c", @"\\server\share\x" })
@@ -360,7 +360,9 @@ namespace TalleZa.Installer
             }
             catch (System.Exception ex) { say("FAILED: " + ex.GetType().Name + ": " + ex.Message); }
             // The log is written on failure too, without a byte order mark.
-            if (logPath != null) File.WriteAllText(logPath, log.ToString(), new UTF8Encoding(false));
+            // A log that cannot be written fails the run, and the process still exits.
+            try { if (logPath != null) File.WriteAllText(logPath, log.ToString(), new UTF8Encoding(false)); }
+            catch (System.Exception) { code = 1; }
             Shutdown(code);
         }
 

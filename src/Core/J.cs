@@ -395,7 +395,7 @@ namespace TalleZa.Installer.Core
                 // Exists and Create are separate steps. Only this one failure code falls back to
                 // opening the named key; other creation errors propagate.
                 try { key = System.Security.Cryptography.CngKey.Create(System.Security.Cryptography.CngAlgorithm.Rsa, name, parameters); }
-                catch (System.Security.Cryptography.CryptographicException ex) when (ex.HResult == unchecked((int)0x8009000B))
+                catch (System.Security.Cryptography.CryptographicException ex) when (ex.HResult == unchecked((int)0x8009000F))
                 { key = System.Security.Cryptography.CngKey.Open(name, provider); }
             }
             // The key is disposed if validation rejects it, so the handle is not leaked.

@@ -365,6 +365,8 @@ namespace TalleZa.Installer.Views
                 _host.OverlayLocked = false;
                 StepError(ex.Message, gameDir);
             }
+            // The panel is rebuilt on every outcome, so the endless sheen is stopped with it.
+            finally { sheenMove.BeginAnimation(TranslateTransform.XProperty, null); }
         }
 
         // --- исходы ---

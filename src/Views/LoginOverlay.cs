@@ -54,6 +54,8 @@ namespace TalleZa.Installer.Views
 
             Func<Task> submit = async () =>
             {
+                // Enter reaches here too, so a pending request is not sent again.
+                if (!go.IsEnabled) return;
                 // The e-mail is stored before it is checked, so going back to this step shows the
                 // address the user typed.
                 _email = box.Text.Trim();
