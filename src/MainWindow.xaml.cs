@@ -547,7 +547,7 @@ namespace TalleZa.Installer
             else ShowCatalog();
         }
 
-        private async void Account_Click(object sender, RoutedEventArgs e)
+        private void Account_Click(object sender, RoutedEventArgs e)
         {
             if (Api.Session == null)
             {
@@ -562,7 +562,6 @@ namespace TalleZa.Installer
                 await ReloadCatalog(false);
                 RefreshCurrentPage();
             }));
-            await System.Threading.Tasks.Task.CompletedTask;
         }
 
         private void Min_Click(object sender, RoutedEventArgs e)

@@ -34,8 +34,7 @@ namespace TalleZa.Installer.Core {
     public static bool IsEdition(string slug) =>
         slug == ProductSlug || slug == "the-freak-circus-subscription";
 
-    public static void ValidateManifest(Manifest trustedManifest) {
-      Manifest manifest = trustedManifest;
+    public static void ValidateManifest(Manifest manifest) {
       // Needs exactly two files, each with a positive size and a 64-character hex SHA-256, and a
       // declared total equal to the two sizes added. The name array is in ordinal order, with '-'
       // before '.', which the sorted comparison relies on.

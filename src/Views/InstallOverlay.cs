@@ -196,9 +196,7 @@ namespace TalleZa.Installer.Views
                         var b = Ui.Button(h, "LinkButton");
                         b.HorizontalAlignment = WpfHorizontalAlignment.Left;
                         b.Padding = new Thickness(0, 3, 0, 3);
-                        // Each button keeps its own path.
-                        string p = h;
-                        b.Click += delegate { box.Text = p; };
+                        b.Click += delegate { box.Text = h; };
                         found.Children.Add(b);
                     }
             }

@@ -84,13 +84,11 @@ namespace TalleZa.Installer.Views
         private bool NeedLogin()
         {
             if (_host.Api.Session != null) return false;
-            // The slug is captured so the post-login callback can rebuild the overlay from the
-            // reloaded product list. It reopens the overlay only if the product is still not
-            // owned.
-            var slug = _slug;
+            // The post-login callback rebuilds the overlay from the reloaded product list. It
+            // reopens the overlay only if the product is still not owned.
             _host.ShowLogin(() =>
             {
-                var p = _host.Products.FirstOrDefault(x => x.Slug == slug);
+                var p = _host.Products.FirstOrDefault(x => x.Slug == _slug);
                 if (p != null && !p.Owned) _host.ShowOverlay(new SubscriptionOverlay(_host, p));
                 else _host.RefreshCurrentPage();
             });
