@@ -448,7 +448,7 @@ namespace TalleZa.Installer.Core
         public string MembershipBaseProduct = "";
         public string MembershipTier = "";
         public bool IsMembershipEdition { get { return !string.IsNullOrEmpty(MembershipBaseProduct); } }
-        public bool IsSaya { get { return Slug == "the-song-of-saya" || MembershipBaseProduct == "the-song-of-saya"; } }
+        public bool IsSaya { get { return Slug == SayaPatch.Slug || MembershipBaseProduct == SayaPatch.Slug; } }
         public string BuyUrl;
         public string Cover;
         public List<string> About = new List<string>();

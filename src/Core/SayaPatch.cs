@@ -77,7 +77,7 @@ namespace TalleZa.Installer.Core
             // The sorted paths must equal Expected exactly, so Expected must stay in ordinal
             // order. Each file is limited to 1..2147483648 bytes (2 GiB), and manifest.Size must
             // equal the sum of the file sizes.
-            if ((manifest.Product != Slug && manifest.Product != "the-song-of-saya-subscription")
+            if ((manifest.Product != Slug && manifest.Product != SayaCopyDelivery.ProductSlug)
                 || manifest.GameVersion != GameVersion || manifest.Files.Count != Expected.Length
                 || !manifest.Files.Select(f => f.Path).OrderBy(x => x, StringComparer.Ordinal).SequenceEqual(Expected)
                 || manifest.Files.Any(f => f.Size <= 0 || f.Size > 2147483648L || !Manifest.IsSha256(f.Sha256))
@@ -186,7 +186,7 @@ namespace TalleZa.Installer.Core
                             var name = entry.FullName;
                             // Entries with a Unix symlink mode or the Windows reparse-point
                             // attribute are rejected.
-                            if (!seen.Add(name) || (entry.ExternalAttributes >> 16 & 0xF000) == 0xA000 || (entry.ExternalAttributes & 1024) != 0) throw Damaged(name);
+                            if (!seen.Add(name) || (entry.ExternalAttributes >> 16 & 0xF000) == 0xA000 || (entry.ExternalAttributes & (int)FileAttributes.ReparsePoint) != 0) throw Damaged(name);
                             // Only the directory entry and a README of at most 64 KiB may appear
                             // besides the manifest files.
                             if (name == "patch/" && entry.Length == 0) continue;

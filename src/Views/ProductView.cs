@@ -778,7 +778,7 @@ public sealed class ProductView : ScrollViewer
 			: (p.IsGraphics
 				? "Улучшенная графика входит в уровни Patreon от " + p.PatreonPriceText + " в месяц"
 				: "Озвучка входит во все платные уровни Patreon, от " + p.PatreonPriceText + " в месяц")
-				+ (boosty ? " и во все платные уровни Boosty, от 300 ₽ в месяц." : ".");
+				+ (boosty ? " и во все платные уровни Boosty, от " + Product.BoostyFromPriceText + " в месяц." : ".");
 		string cards = boosty ? " Boosty — для карт российских банков, Patreon — для карт любых стран." : "";
 		string check;
 		if (boosty)

@@ -154,7 +154,7 @@ namespace TalleZa.Installer.Views
             {
                 // This one cover path is read from an embedded resource instead of the network or
                 // disk cache.
-                if (cover == "/assets/releases/the-song-of-saya/saya-stage-v1.jpg")
+                if (cover == SayaPatch.Cover)
                 {
                     using (var ms = SayaPatch.Resource("cover"))
                     {

@@ -129,7 +129,7 @@ namespace TalleZa.Installer.Views
                     case UpdateOutcome.Busy:
                         return "Обновление уже ставит другое окно установщика. Закрой это окно и открой установщик заново.";
                     case UpdateOutcome.RolledBack:
-                        return "Новая версия не открылась, поэтому работает прежняя. Скачать новую версию вручную можно на talleza.com.";
+                        return "Новая версия не открылась, поэтому работает прежняя." + Manual;
                     // _message makes the button call Cancel instead of closing the host, even for
                     // a mandatory update.
                     default: // прежний файл вернуть не удалось
@@ -154,7 +154,7 @@ namespace TalleZa.Installer.Views
             }
             catch (UnauthorizedAccessException)
             {
-                return "Не получилось обновить установщик: нет прав на запись в его папку. Скачать новую версию вручную можно на talleza.com.";
+                return "Не получилось обновить установщик: нет прав на запись в его папку." + Manual;
             }
             catch (Exception ex) when (ex is IOException || ex is InvalidDataException)
             {
@@ -164,7 +164,7 @@ namespace TalleZa.Installer.Views
             }
             catch (Exception)
             {
-                return "Обновление не установилось. Скачать новую версию вручную можно на talleza.com.";
+                return "Обновление не установилось." + Manual;
             }
         }
 
