@@ -281,11 +281,11 @@ namespace TalleZa.Installer
                 // packs fails even when nothing is owned.
                 if (locked != null) // иначе проверка не узнала бы, что дверь закрыта
                 {
-                    bool wrongRejected = false;
+                    bool denied = false;
                     try { await api.Access(locked); }
-                    catch (ApiException ex) { wrongRejected = ex.Code == "not_owned"; }
-                    say("locked_denied=" + wrongRejected + " (" + locked.Slug + ")");
-                    if (!wrongRejected) throw new System.Exception("сервер выдал некупленную озвучку");
+                    catch (ApiException ex) { denied = ex.Code == "not_owned"; }
+                    say("locked_denied=" + denied + " (" + locked.Slug + ")");
+                    if (!denied) throw new System.Exception("сервер выдал некупленную озвучку");
                 }
                 if (owned == null) throw new System.Exception("нет купленной озвучки для проверки установки");
                 // The first manifest file is the one whose game original is planted and later

@@ -79,13 +79,13 @@ namespace TalleZa.Installer.Core
                 // Free links take their host from the URL and must name a free host, otherwise the
                 // fixed Host is required. The signature parameter is "md5=" for free links and
                 // "token=" otherwise.
-                string raw2 = row["url"].Str(""), host = free ? FreeHostOf(raw2) : Host; string secretParameter = free ? "md5=" : "token=";
+                string rawUrl = row["url"].Str(""), host = free ? FreeHostOf(rawUrl) : Host; string secretParameter = free ? "md5=" : "token=";
                 // The raw prefix pins the exact host, "/objects/<sha>" path and a query. Only
                 // printable ASCII is allowed, with no backslash or fragment.
-                if (host == null || raw2.Length > 2048 || !raw2.StartsWith("https://" + host + "/objects/" + sha + "?", StringComparison.Ordinal) || raw2.Any(c => c <= 32 || c >= 127 || c == '\\' || c == '#')) continue;
+                if (host == null || rawUrl.Length > 2048 || !rawUrl.StartsWith("https://" + host + "/objects/" + sha + "?", StringComparison.Ordinal) || rawUrl.Any(c => c <= 32 || c >= 127 || c == '\\' || c == '#')) continue;
                 // The parsed form is checked again, so the URI that is actually used has the same
                 // host, path and default port as the prefix checked above.
-                Uri direct; if (!Uri.TryCreate(raw2, UriKind.Absolute, out direct) || direct.Scheme != Uri.UriSchemeHttps || direct.IdnHost != host || !direct.IsDefaultPort || direct.UserInfo.Length != 0 || direct.AbsolutePath != "/objects/" + sha) continue;
+                Uri direct; if (!Uri.TryCreate(rawUrl, UriKind.Absolute, out direct) || direct.Scheme != Uri.UriSchemeHttps || direct.IdnHost != host || !direct.IsDefaultPort || direct.UserInfo.Length != 0 || direct.AbsolutePath != "/objects/" + sha) continue;
 				string[] parameters = direct.Query.Substring(1).Split('&');
 				// Exactly one non-empty signature component and one matching expiry component are required.
 				if (parameters.Count(p => p.StartsWith(secretParameter, StringComparison.Ordinal)) != 1 ||
