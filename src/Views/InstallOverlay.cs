@@ -11,7 +11,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using TalleZa.Installer.Core;
 using WpfPath = System.Windows.Shapes.Path;
-using WpfPathGeometry = System.Windows.Media.Geometry;
 using WpfTextBox = System.Windows.Controls.TextBox;
 using WpfOrientation = System.Windows.Controls.Orientation;
 using WpfStyle = System.Windows.Style;
@@ -413,7 +412,7 @@ namespace TalleZa.Installer.Views
             // Отрисовка с нуля: штрих чертится поверх зелёного кружка.
             var check = new WpfPath
             {
-                Data = WpfPathGeometry.Parse("M6,17 L14,25 L28,9"),
+                Data = Geometry.Parse("M6,17 L14,25 L28,9"),
                 Stroke = Ui.Brush("Teal"),
                 StrokeThickness = 3.2,
                 StrokeStartLineCap = PenLineCap.Round,
